@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using System.Web.Caching;
+using System.Net.Sockets;
+using WebPMS.Classes;
+using System.Net;
+using System.Data;
+using System.IO;
+
+namespace WebPMS.Config
+{
+    /// <summary>
+    /// Check for IP Locking
+    /// </summary>
+
+    public static class IPRangeCheck
+    {       
+        public static CacheDependency IncludeIPChache = null;
+        public static CacheDependency ExcludeIPChache = null;
+        /// <summary>
+        /// Checks if given ip is allowed
+        /// </summary>
+        /// <param name="sIPCheck"></param>
+        /// <returns></returns>
+        public static bool IsAllowed(string sIPCheck)
+        {
+            bool bIsAllowed = true;
+            try
+            {
+                if (!ShopConfig.GetConfig("ENABLE_IPRANGE_CHECK").GetBoolean())
+                {
+                    return true;
+                }
+
+                Dictionary<string, string> dictIPRange = LoadIPAddress();
+                if (dictIPRange != null && dictIPRange.Count > 0)
+                {
+                    bIsAllowed = false;
+                    foreach (KeyValuePair<string, string> addr in dictIPRange)
+                    {
+                        System.Net.IPAddress lower = IPAddress.Parse(addr.Key);
+                        System.Net.IPAddress upper = IPAddress.Parse(addr.Value);
+                        System.Net.IPAddress address = IPAddress.Parse(sIPCheck);
+                        IPAddressCheck range = new IPAddressCheck(lower, upper);
+                        if (range.IsInRange(address))
+                        {
+                            bIsAllowed = true;
+                            break;
+                        }
+                    }
+                }
+
+                if (!bIsAllowed)
+                {
+                    List<string> listExcludeIP = LoadExcludeIPAddress();
+                    if (listExcludeIP!=null && listExcludeIP.Count>0)
+                    {
+                        foreach(string sVal in listExcludeIP)
+                        {
+                            if (sVal.ToString().ToLower().Trim() == sIPCheck.ToLower().Trim())
+                            {
+                                bIsAllowed = true;
+                                break;
+                            }                          
+                        }
+                    }
+                }
+
+
+            }
+            catch (Exception e)
+            {
+                TextLog.Exception("", "Exception", "Details(IPAddressCheck):" + e.Message);
+            }
+            return bIsAllowed;
+        }
+
+        /// <summary>
+        /// Load IPAddress
+        /// </summary>
+        /// <returns></returns>
+        private static Dictionary<string, string> LoadIPAddress()
+        {
+            Dictionary<string, string> dictIPRange = new Dictionary<string, string>();
+            try
+            {
+                if (!(HttpContext.Current.Application["IPRANGE_CHECK_PATH"] != null &&
+                    IncludeIPChache != null)
+                    || IncludeIPChache.HasChanged)
+                {
+                    string sSettingImagePath = Tools.GetConfig("IPRANGE_CHECK_PATH");
+                    if (!string.IsNullOrEmpty(sSettingImagePath) && System.IO.File.Exists(sSettingImagePath))
+                    {
+                        IncludeIPChache = null;
+                        IncludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+
+                        StreamReader oStreamRader = new StreamReader(sSettingImagePath);
+                        string sLine = string.Empty;
+                        while ((sLine = oStreamRader.ReadLine()) != null)
+                        {
+                            String[] sVal = sLine.Split(new char[] { ',' });
+                            if (sVal.Length > 1)
+                            {
+                                if (!dictIPRange.ContainsKey(sVal[0])) dictIPRange.Add(sVal[0], sVal[1]);
+                            }
+                        }
+                        oStreamRader.Close();
+                        oStreamRader = null;
+                    }
+                    else
+                    {
+                        IncludeIPChache = null;
+                        IncludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+                    }
+
+                    HttpContext.Current.Application["IPRANGE_CHECK_PATH"] = dictIPRange;
+                }
+                else
+                {
+                    dictIPRange = (Dictionary<string, string>)HttpContext.Current.Application["IPRANGE_CHECK_PATH"];
+                }
+            }
+            catch (Exception e)
+            {
+                TextLog.Exception("", "Exception", "LoadIPAddress:" + e.Message);
+            }
+            return dictIPRange;
+        }
+
+
+        /// <summary>
+        /// LoadExcludeIPAddress
+        /// </summary>
+        /// <returns></returns>
+        private static List<string> LoadExcludeIPAddress()
+        {
+            List<string> listNames = new List<string>();
+            try
+            {
+                if (!(HttpContext.Current.Application["IPRANGE_EXCLUDE_PATH"] != null &&
+                    ExcludeIPChache != null)
+                    || ExcludeIPChache.HasChanged)
+                {
+                    string sSettingImagePath = Tools.GetConfig("IPRANGE_EXCLUDE_PATH");
+                    if (!string.IsNullOrEmpty(sSettingImagePath) && System.IO.File.Exists(sSettingImagePath))
+                    {
+                        ExcludeIPChache = null;
+                        ExcludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+
+                        StreamReader oStreamRader = new StreamReader(sSettingImagePath);
+                        string sLine = string.Empty;
+                        while ((sLine = oStreamRader.ReadLine()) != null)
+                        {
+                            if (!listNames.Contains(sLine)) listNames.Add(sLine);                           
+                        }
+                        oStreamRader.Close();
+                        oStreamRader = null;
+                    }
+                    else
+                    {
+                        ExcludeIPChache = null;
+                        ExcludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+                    }
+
+                    HttpContext.Current.Application["IPRANGE_EXCLUDE_PATH"] = listNames;
+                }
+                else
+                {
+                    listNames = (List<string>)HttpContext.Current.Application["IPRANGE_EXCLUDE_PATH"];
+                }
+            }
+            catch (Exception e)
+            {
+                TextLog.Exception("", "Exception", "LoadExcludeIPAddress():" + e.Message);
+            }
+            return listNames;
+        }
+    }
+
+    class IPAddressCheck
+    {
+        private readonly AddressFamily addressFamily;
+        private readonly byte[] lowerBytes;
+        private readonly byte[] upperBytes;
+
+        public IPAddressCheck(IPAddress lower, IPAddress upper)
+        {
+            this.addressFamily = lower.AddressFamily;
+            this.lowerBytes = lower.GetAddressBytes();
+            this.upperBytes = upper.GetAddressBytes();
+        }
+
+        public bool IsInRange(IPAddress address)
+        {
+            if (address.AddressFamily != addressFamily)
+            {
+                return false;
+            }
+
+            byte[] addressBytes = address.GetAddressBytes();
+
+            for (int i = 0; i < lowerBytes.Length; i++)
+            {
+                if ((lowerBytes[i] > addressBytes[i]) || (addressBytes[i] > upperBytes[i]))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+    }
+}
