@@ -10,13 +10,13 @@ using System.Messaging;
 using System.Web;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
-using GlobalIPCityLookup;
+using GetGeoIPDetails;
 using System.IO;
 using System.Web.Caching;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
-using ELLERIX.SqlWrapper;
+using IMI.SqlWrapper;
 using System.Data.SqlClient;
 using WebPMS;
 
