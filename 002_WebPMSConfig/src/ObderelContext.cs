@@ -64,8 +64,8 @@ namespace WebPMS.Config
             UserAgentDesc = "Mozilla";
             UserAgentName = "Mozilla";
             LoadDefault();
-            SetIP();
             GetUADetails();
+            SetIP();
             ExtRefID = Classes.ShopConfig.GetUniqueLongId();
         }
 

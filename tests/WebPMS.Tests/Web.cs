@@ -20,10 +20,11 @@ namespace WebPMS.Tests
         {
             // Outside a host, System.Web puts in a configuration system that finds no web.config;
             // put back the one that reads this test assembly's config, which is the site's web.config.
-            object client = ConfigSystem.GetValue(null);
             new HttpContext(new Worker(new Uri("http://127.0.0.1/"), new string[0]));
-            ConfigSystem.SetValue(null, client);
+            ClientSystem = Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
         }
+
+        private static object ClientSystem;
 
         private static readonly FieldInfo ConfigSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
 
@@ -36,6 +37,7 @@ namespace WebPMS.Tests
                 new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
             SessionStateUtility.AddHttpSessionStateToContext(context, session);
             HttpContext.Current = context;
+            ConfigSystem.SetValue(null, ClientSystem);
             return context;
         }
 
@@ -75,7 +77,8 @@ namespace WebPMS.Tests
             }
             config.Save(ConfigurationSaveMode.Modified);
             // Mono's configuration system reads the file once: a new one reads the saved file.
-            ConfigSystem.SetValue(null, Activator.CreateInstance(ConfigSystem.GetValue(null).GetType(), true));
+            ClientSystem = Activator.CreateInstance(ClientSystem.GetType(), true);
+            ConfigSystem.SetValue(null, ClientSystem);
             return new Undo(() => Set(old.ToArray()));
         }
 

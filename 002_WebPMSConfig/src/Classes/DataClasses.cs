@@ -2,17 +2,17 @@ using System.Collections.Generic;
 
 namespace WebPMS.Classes
 {
-    /// <summary>The signed-in user, kept in the session under CacheInfo.LoggedUserKey.</summary>
+    /// <summary>The signed-in user, kept in the session under CacheInfo.LoggedUserKey; its text starts as "".</summary>
     public class LoggedUser
     {
-        public string LoginId { get; set; }
-        public string UserId { get; set; }
-        public string EmailId { get; set; }
-        public string MobileNo { get; set; }
-        public string SessionId { get; set; }
-        public string SystemIP { get; set; }
-        public string RoleId { get; set; }
-        public string UserLevel { get; set; }
+        public string LoginId { get; set; } = "";
+        public string UserId { get; set; } = "";
+        public string EmailId { get; set; } = "";
+        public string MobileNo { get; set; } = "";
+        public string SessionId { get; set; } = "";
+        public string SystemIP { get; set; } = "";
+        public string RoleId { get; set; } = "";
+        public string UserLevel { get; set; } = "";
         public Dictionary<string, string> CustomData { get; set; } = new Dictionary<string, string>();
     }
 
