@@ -53,6 +53,8 @@ namespace WebPMS.Tests
         public void RequestScreeningBranches()
         {
             Assert.Equal("/default.aspx?pg=home&ws=WS1&lang=1", Begin("http://127.0.0.1:8080/WS1/en/").UrlRewritePath);
+            Assert.Equal("/default.aspx?pg=home&ws=WS1&lang=1", Begin("http://127.0.0.1:8080/").UrlRewritePath);
+            Assert.Equal("/default.aspx?pg=error.aspx&ws=WS1&lang=1", Begin("http://127.0.0.1:8080/error.aspx").UrlRewritePath);
             AppBeginReq tooDeep = Begin("http://127.0.0.1:8080/WS1/en/a/b/c/page");
             Assert.True(tooDeep.IsValidReq && !tooDeep.HasRewrite);
             Assert.Equal("/error.aspx", tooDeep.ErrorPage);
