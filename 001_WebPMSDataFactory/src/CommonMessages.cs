@@ -52,7 +52,7 @@ namespace WebPMS.DataFactory
                         // reloads.
                         HttpContext.Current.Application["OBDEREL_COMMON_MESSAGES"] = messages;
                     }
-                    reader.Close();
+                    if (reader != null) reader.Close();
                 }
             }
             catch (Exception ex) 
