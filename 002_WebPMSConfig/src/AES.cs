@@ -28,7 +28,7 @@ namespace WebPMS.Config
             finally
             {
                 rDel = null;
-                cTransform.Dispose();
+                if (cTransform != null) cTransform.Dispose();
             }
 
             return Convert.ToBase64String(resultArray, 0, resultArray.Length);
@@ -56,7 +56,7 @@ namespace WebPMS.Config
             finally
             {
                 rDel = null;
-                cTransform.Dispose();
+                if (cTransform != null) cTransform.Dispose();
             }
             return Convert.ToBase64String(resultArray, 0, resultArray.Length);
         }
@@ -85,10 +85,10 @@ namespace WebPMS.Config
             finally
             {
                 rDel = null;
-                cTransform.Dispose();
+                if (cTransform != null) cTransform.Dispose();
             }
-            //decrypt the details and convert back to a string
-            return UTF8Encoding.UTF8.GetString(resultArray);
+            //decrypt the details and convert back to a string; "" when decryption failed (logged above)
+            return resultArray == null ? string.Empty : UTF8Encoding.UTF8.GetString(resultArray);
         }
 
         public static string Decrypt(string toDecrypt, string key)
@@ -116,10 +116,10 @@ namespace WebPMS.Config
             finally
             {
                 rDel = null;
-                cTransform.Dispose();
+                if (cTransform != null) cTransform.Dispose();
             }
-            //decrypt the details and convert back to a string
-            return UTF8Encoding.UTF8.GetString(resultArray);
+            //decrypt the details and convert back to a string; "" when decryption failed (logged above)
+            return resultArray == null ? string.Empty : UTF8Encoding.UTF8.GetString(resultArray);
         }
     }
 }

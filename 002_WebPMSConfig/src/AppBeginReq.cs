@@ -81,7 +81,7 @@ namespace WebPMS.Config
                         System.Collections.Specialized.NameValueCollection ctrlValues = HttpContext.Current.Request.Form;
                         foreach (string ctrlKey in ctrlValues.AllKeys)
                         {
-                            if (!HasSpecialCharacters(ctrlKey, HttpContext.Current.Request[ctrlKey].ToString(), true))
+                            if (!HasSpecialCharacters(ctrlKey, ctrlValues[ctrlKey].ToString(), true))
                             {
                                 IsValidReq = false;
                                 break;
@@ -215,7 +215,7 @@ namespace WebPMS.Config
             string pgname = string.Empty;
             if (ShopConfig.GetConfig("REWRITER_HAS_WS").GetBoolean())
             {
-                if (pth.IndexOf('/') > -1)
+                if (pth.TrimStart('/').IndexOf('/') > -1)
                 {
                     ws = pth.TrimStart('/').Substring(0, pth.TrimStart('/').IndexOf('/'));
                     pth = pth.TrimStart('/').Substring(pth.TrimStart('/').IndexOf('/') + 1);
@@ -226,7 +226,7 @@ namespace WebPMS.Config
             ws = GetNonHtml5Workspace(ws);
             if (ShopConfig.GetConfig("REWRITER_HAS_LANG").GetBoolean())
             {
-                if (pth.IndexOf('/') > -1)
+                if (pth.TrimStart('/').IndexOf('/') > -1)
                 {
                     lng = pth.TrimStart('/').Substring(0, pth.TrimStart('/').IndexOf('/'));
                     if (lng.Length < 4)
@@ -250,7 +250,7 @@ namespace WebPMS.Config
                 if (string.IsNullOrEmpty(pgname) && (pth.Substring(pth.LastIndexOf('/') + 1).ToLower().Equals("index") || pth.Substring(pth.LastIndexOf('/') + 1).ToLower().Equals("default")))
                 {
                     pgname = pth.Substring(pth.LastIndexOf('/') + 1);
-                    pth = pth.Substring(0, pth.LastIndexOf('/'));
+                    pth = pth.Substring(0, Math.Max(pth.LastIndexOf('/'), 0));
                 }
 
                 if (string.IsNullOrEmpty(pgname))

@@ -236,11 +236,11 @@ namespace WebPMS.Config
                         // Each non-empty language code in CSS_LANG, for example "EN,DE", selects
                         // the CSS_EN and CSS_DE elements. A language with no items is left out of
                         // LangCssFiles.
-                        string[] arrLangs = xnCssLang.InnerText.Split(new char[] { ',' });
+                        string[] arrLangs = xnCssLang.InnerText.Split(new char[] { ',', ' ' });
                         foreach (string lang in arrLangs)
                         {
-                            // Codes are not trimmed, so "EN, DE" looks up an element named "CSS_
-                            // DE". A repeated code makes the dictionary Add throw, which ends
+                            // Codes are split at commas and spaces, so "EN, DE" also selects CSS_EN
+                            // and CSS_DE. A repeated code makes the dictionary Add throw, which ends
                             // language parsing for all the remaining codes.
                             if (string.IsNullOrEmpty(lang))
                             {
@@ -294,7 +294,7 @@ namespace WebPMS.Config
                     {
                         // Language JS lists follow the same rules as the language CSS lists, under
                         // JS_LANG and JS_<code> elements.
-                        string[] arrLangs = xnJSLang.InnerText.Split(new char[] { ',' });
+                        string[] arrLangs = xnJSLang.InnerText.Split(new char[] { ',', ' ' });
                         foreach (string lang in arrLangs)
                         {
                             if (string.IsNullOrEmpty(lang))

@@ -104,7 +104,7 @@ namespace WebPMS.Config
                     TimeZoneInfo localTimeZone = TimeZoneInfo.FindSystemTimeZoneById(timezoneId);
                     if (localTimeZone != null)
                     {
-                        DateTime utcDateTime = TimeZoneInfo.ConvertTimeToUtc(userDateTime, localTimeZone);
+                        DateTime utcDateTime = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(userDateTime, DateTimeKind.Unspecified), localTimeZone);
 
                         DateTime serverDateTime = TimeZoneInfo.ConvertTimeFromUtc(utcDateTime, TimeZoneInfo.Local);
 

@@ -77,7 +77,7 @@ namespace WebPMS.Config
                     message = message.Trim().Substring(0, 250);
                 Query = Query.Replace("!MESSAGE!", ParseSQL(message));
 
-                string browser = HttpContext.Current.Request.UserAgent;
+                string browser = HttpContext.Current.Request.UserAgent ?? string.Empty;
                 if (browser.Length > 250)
                     browser = browser.Trim().Substring(0, 250);
                 Query = Query.Replace("!BROWSER!", ParseSQL(browser));
@@ -291,6 +291,8 @@ namespace WebPMS.Config
                     {
                         Query = Query.Replace("!GROUPID!", ParseSQL(msgLog.GroupId));
                         Query = Query.Replace("!TEAMID!", ParseSQL(msgLog.TeamId));
+                        Query = Query.Replace("!CLIENTID!", "0");
+                        Query = Query.Replace("!NODE!", "NA");
                     }
                 }
                 Query = Query.Replace("!AGENTID!", ParseSQL(msgLog.AgentId));

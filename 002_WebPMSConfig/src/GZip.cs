@@ -35,7 +35,7 @@ namespace WebPMS.Config
                         objResponse.AppendHeader("Content-Encoding", "gzip");
                     }
                 }
-                objResponse.AppendHeader("Vary", "Content-Encoding");
+                objResponse.AppendHeader("Vary", "Accept-Encoding");
             }
             catch (Exception ex)
             {

@@ -200,12 +200,17 @@ namespace WebPMS.Config
 
             byte[] addressBytes = address.GetAddressBytes();
 
-            for (int i = 0; i < lowerBytes.Length; i++)
+            // The bytes are compared in order: a byte decides only while the bytes before it are
+            // equal to those of the bound.
+            bool onLower = true, onUpper = true;
+            for (int i = 0; i < lowerBytes.Length && (onLower || onUpper); i++)
             {
-                if ((lowerBytes[i] > addressBytes[i]) || (addressBytes[i] > upperBytes[i]))
+                if ((onLower && lowerBytes[i] > addressBytes[i]) || (onUpper && addressBytes[i] > upperBytes[i]))
                 {
                     return false;
                 }
+                onLower &= lowerBytes[i] == addressBytes[i];
+                onUpper &= addressBytes[i] == upperBytes[i];
             }
 
             return true;

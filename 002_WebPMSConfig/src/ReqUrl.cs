@@ -141,6 +141,8 @@ namespace WebPMS.Config
                 httpUri.Scheme = "https";
                 if (ShopConfig.Get("HTTPS_PORT").GetInt() > 0)
                     httpUri.Port = ShopConfig.Get("HTTPS_PORT").GetInt();
+                else if (httpUri.Port == 80)
+                    httpUri.Port = -1;
                 currentUrl = httpUri.ToString();
             }
 
@@ -171,6 +173,8 @@ namespace WebPMS.Config
 
             foreach (string name in qsel.AllKeys)
             {
+                if (string.Equals(name, qryParam, StringComparison.OrdinalIgnoreCase))
+                    continue;
                 string[] values = qsel.GetValues(name);
 
                 foreach (string val in values)
@@ -179,11 +183,12 @@ namespace WebPMS.Config
                 }
             }
 
+            items.Add(string.Format("{0}={1}", System.Web.HttpUtility.UrlEncode(qryParam), System.Web.HttpUtility.UrlEncode(qryValue)));
             string[] qrystring = items.ToArray();
             items.Clear();
             items = null;
 
-            return (qrystring.Length > 0 ? myUri.AbsolutePath + "?" + string.Join("&", qrystring) : myUri.PathAndQuery);
+            return myUri.GetLeftPart(UriPartial.Path) + "?" + string.Join("&", qrystring);
 
         }
 

@@ -65,7 +65,7 @@ namespace WebPMS.Config
 
         private static string GetTrapId(eTrapEvent eEvent, int TrapId)
         {
-            return string.Format("{0:00}{1:00}{2:000000}", eEvent.GetHashCode(), ModuleId, TrapId);
+            return string.Format("{0:00}{1:00}{2:000000}", eEvent.GetHashCode(), ModuleId.GetInt(), TrapId);
         }
     }
 }

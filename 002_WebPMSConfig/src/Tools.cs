@@ -33,7 +33,7 @@ namespace WebPMS.Config {
         public static string ReplaceAssetTags(string HtmlCode) {
             // The token check ignores case, but the replacements only match the exact uppercase
             // tokens. When no user is logged in, the tokens stay in the output.
-            if(HtmlCode.IndexOf("$(SESSION.USER", StringComparison.CurrentCultureIgnoreCase) > -1) {
+            if(HtmlCode.IndexOf("$(SESSION.", StringComparison.CurrentCultureIgnoreCase) > -1) {
                 LoggedUser objLoggedUser = CacheInfo.GetLoggedUser();
                 if(objLoggedUser != null) {
                     HtmlCode = HtmlCode.Replace("$(SESSION.USEREMAIL)", objLoggedUser.EmailId);

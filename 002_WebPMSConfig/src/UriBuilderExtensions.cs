@@ -13,7 +13,7 @@ namespace WebPMS.Config
             var query = uri.ParseQuery();
             query.Set(key, value);
 
-            var q = query.AsKeyValuePairs().ToConcatenatedString(pair => pair.Key == null ? pair.Value : pair.Key + "=" + pair.Value, "&");
+            var q = query.AsKeyValuePairs().ToConcatenatedString(pair => pair.Key == null ? HttpUtility.UrlEncode(pair.Value) : HttpUtility.UrlEncode(pair.Key) + "=" + HttpUtility.UrlEncode(pair.Value), "&");
 
             uri.Query = q;
             return uri;
@@ -24,7 +24,7 @@ namespace WebPMS.Config
             var query = uri.ParseQuery();
             query.Remove(key);
 
-            var q = query.AsKeyValuePairs().ToConcatenatedString(pair => pair.Key == null ? pair.Value : pair.Key + "=" + pair.Value, "&");
+            var q = query.AsKeyValuePairs().ToConcatenatedString(pair => pair.Key == null ? HttpUtility.UrlEncode(pair.Value) : HttpUtility.UrlEncode(pair.Key) + "=" + HttpUtility.UrlEncode(pair.Value), "&");
 
             uri.Query = q;
             return uri;

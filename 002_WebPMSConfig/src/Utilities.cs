@@ -46,27 +46,35 @@ namespace WebPMS.Config
     {
         public static XmlDocument xDocUserAccess = new XmlDocument();
         public static CacheDependency CHUSERACCESS = null;
+        // Each user level's table has its own file dependency, so a change reloads every level.
+        private static readonly Dictionary<string, CacheDependency> levelDependencies = new Dictionary<string, CacheDependency>();
 
         private static void Load(string userLevel, string appStorageKey)
         {
             try
             {
-                if ((System.Web.HttpContext.Current.Application[appStorageKey] != null && CHUSERACCESS != null) == false || CHUSERACCESS.HasChanged)
+                lock (levelDependencies)
                 {
-                    if (System.IO.File.Exists(Tools.GetConfig("USER_ACCESSTYPE")))
+                    levelDependencies.TryGetValue(appStorageKey, out CHUSERACCESS);
+                    if ((System.Web.HttpContext.Current.Application[appStorageKey] != null && CHUSERACCESS != null) == false || CHUSERACCESS.HasChanged)
                     {
-                        CHUSERACCESS = null;
-                        CHUSERACCESS = new CacheDependency(Tools.GetConfig("USER_ACCESSTYPE"), DateTime.Now);
+                        if (System.IO.File.Exists(Tools.GetConfig("USER_ACCESSTYPE")))
+                        {
+                            if (CHUSERACCESS != null) CHUSERACCESS.Dispose();
+                            CHUSERACCESS = null;
+                            CHUSERACCESS = new CacheDependency(Tools.GetConfig("USER_ACCESSTYPE"), DateTime.Now);
+                            levelDependencies[appStorageKey] = CHUSERACCESS;
 
-                        xDocUserAccess = null;
-                        xDocUserAccess = new XmlDocument();
-                        xDocUserAccess.Load(Tools.GetConfig("USER_ACCESSTYPE"));
-                        System.Web.HttpContext.Current.Application[appStorageKey] = CreateDataTable(userLevel, xDocUserAccess);
-                    }
-                    else
-                    {
-                        DataTable dt = new DataTable();
-                        System.Web.HttpContext.Current.Application[appStorageKey] = dt;
+                            xDocUserAccess = null;
+                            xDocUserAccess = new XmlDocument();
+                            xDocUserAccess.Load(Tools.GetConfig("USER_ACCESSTYPE"));
+                            System.Web.HttpContext.Current.Application[appStorageKey] = CreateDataTable(userLevel, xDocUserAccess);
+                        }
+                        else
+                        {
+                            DataTable dt = new DataTable();
+                            System.Web.HttpContext.Current.Application[appStorageKey] = dt;
+                        }
                     }
                 }
             }
@@ -202,7 +210,7 @@ namespace WebPMS.Config
                 DataRow access_rows = null;
                 if (System.Web.HttpContext.Current.Application[appStorageKey] != null)
                     access = (DataTable)System.Web.HttpContext.Current.Application[appStorageKey];
-                if (access != null || access.Rows.Count > 0)
+                if (access != null && access.Rows.Count > 0)
                     access_rows = access.Select("KEY='" + sAccessKey.ToUpper().Replace("'", "''") + "'").First();
                 if (access_rows != null)
                     blnAccess = Tools.GetBoolean(access_rows[userRole.ToUpper().Trim()].ToString());
@@ -368,10 +376,10 @@ namespace WebPMS.Config
                 DataRow template_rows = null;
                 if (System.Web.HttpContext.Current.Application[appStorageKey] != null)
                     templates = (DataTable)System.Web.HttpContext.Current.Application[appStorageKey];
-                if (templates != null || templates.Rows.Count > 0)
+                if (templates != null && templates.Rows.Count > 0)
                     template_rows = templates.Select("eventtype='" + eventType.ToUpper().Replace("'", "''") + "'").FirstOrDefault();
 
-                if (template_rows == null)
+                if (template_rows == null && templates != null)
                     template_rows = templates.Select("eventtype='DEFAULT'").First();
 
                 if (template_rows != null)

@@ -91,7 +91,7 @@ namespace WebPMS.Config
                 // with a 4xx or 5xx status. Timeouts and connection failures leave it null, so
                 // response keeps its earlier value.
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return false; 
             }
@@ -156,7 +156,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(), 
                     TrapList.GetMessageHttp(sender, sURL, watch.ElapsedMilliseconds.ToString(),"Exception>>"+ webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return response;
             }
@@ -235,7 +235,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, sURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return false; 
             }
@@ -315,7 +315,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, sURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return false;
             }
@@ -376,7 +376,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, sURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return response;
             }
@@ -458,7 +458,7 @@ namespace WebPMS.Config
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 // The error body is returned directly and never stored in responseData, so the
                 // finally log shows an empty response for failed calls.
-                return webEx.Response != null ? new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd() : "";
+                using (WebResponse errorResponse = webEx.Response) return errorResponse != null ? new StreamReader(errorResponse.GetResponseStream()).ReadToEnd() : "";
             }
             catch (Exception ex)
             {
@@ -530,7 +530,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, strURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
-                return webEx.Response != null ? new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd() : "";
+                using (WebResponse errorResponse = webEx.Response) return errorResponse != null ? new StreamReader(errorResponse.GetResponseStream()).ReadToEnd() : "";
             }
             catch (Exception ex)
             {
@@ -615,7 +615,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, strURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return response;
             }
@@ -702,7 +702,7 @@ namespace WebPMS.Config
                 // This failure is logged under a different log category from the other methods.
                 TextLog.Error("", "ServiceActions::RuleUpdateAPI", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 return response;
             }
             catch (Exception ex)
@@ -789,7 +789,7 @@ namespace WebPMS.Config
                     TrapList.GetMessageHttp(sender, strURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 return response;
             }
             catch (Exception ex)
@@ -878,7 +878,7 @@ namespace WebPMS.Config
                     TrapList.GetMessageHttp(sender, strURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 return response;
             }
             catch (Exception ex)
@@ -951,7 +951,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, sURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
             }
             catch (Exception ex)
@@ -1034,7 +1034,7 @@ namespace WebPMS.Config
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.ERROR, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, sURL, watch.ElapsedMilliseconds.ToString(), "Exception>>" + webEx.Message));
                 if (webEx.Response != null)
-                    response = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = webEx.Response) response = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
                 TextLog.Error("", "WebRequest", "Web Exception ==> " + webEx.Message + ",Trace :" + webEx.StackTrace);
                 return response;
             }

@@ -51,12 +51,13 @@ namespace WebPMS.Tests
         [Fact]
         public void IPRangeCheckAllowsRangesAndExcludedAddresses()
         {
-            using (Web.Set("ENABLE_IPRANGE_CHECK", "Y", "IPRANGE_CHECK_PATH", DataFile("iprange.txt", "10.0.0.0,10.0.0.255\n"),
+            using (Web.Set("ENABLE_IPRANGE_CHECK", "Y", "IPRANGE_CHECK_PATH", DataFile("iprange.txt", "10.0.0.0,10.0.0.255\n10.2.255.0,10.3.0.255\n"),
                 "IPRANGE_EXCLUDE_PATH", DataFile("ipexclude.txt", "192.0.2.7\n")))
             {
                 Web.Request("http://127.0.0.1:8080/").Application["IPRANGE_CHECK_PATH"] = null;
                 Assert.True(IPRangeCheck.IsAllowed("10.0.0.200"));
                 Assert.False(IPRangeCheck.IsAllowed("10.0.1.1"));
+                Assert.True(IPRangeCheck.IsAllowed("10.3.0.4"));
                 Assert.True(IPRangeCheck.IsAllowed("192.0.2.7"));
                 Web.Request("http://127.0.0.1:8080/", "X-Forwarded-For", "192.0.2.1");
                 Assert.False(ObderelContext.Instance.IsIPinRange);
@@ -102,6 +103,8 @@ namespace WebPMS.Tests
             Assert.Equal("logo.png", Tools.BuildUrl("logo.png"));
             Assert.Equal("http://other.example/x", Tools.BuildUrl("http://other.example/x"));
             Assert.Equal("http://127.0.0.1:8080/WS1/en/?ucd=SALE10&qid=9", Tools.BuildCodeUrl("http://127.0.0.1:8080/x?ucd=SALE10&y=2"));
+            context.Session[CacheInfo.LoggedUserKey] = new LoggedUser { LoginId = "agent1" };
+            Assert.Equal("id=agent1", Tools.ReplaceAssetTags("id=$(SESSION.LOGINID)"));
             context.Session["WS1_LANGID"] = "2";
             Assert.Equal("http://127.0.0.1:8080/WS1/ar/", Tools.GetBaseReplaceUrl());
             using (Web.Set("BUILDNUMBER", "42"))
@@ -121,6 +124,11 @@ namespace WebPMS.Tests
             Assert.Equal("x/home/101", ReqUrl.ReplaceWithUrlQueryParams("x/!PG!/!OPSPID!"));
             var uri = new UriBuilder("http://h/p?a=1").SetQueryParam("b", "2").RemoveQueryParam("a");
             Assert.Equal("?b=2", uri.Uri.Query);
+            uri = new UriBuilder("http://h/p?a=1%262").SetQueryParam("b", "x=%").RemoveQueryParam("c");
+            Assert.Equal(new[] { "1&2", "x=%" }, new[] { uri.GetQueryParam("a"), uri.GetQueryParam("b") });
+            Assert.Equal("http://h/p?b=2&a=3", ReqUrl.RemoveAddUrlQueryParamNew("http://h/p?a=1&b=2", "a", "3"));
+            Web.Request("https://www.example.com/page");
+            Assert.Equal("https://www.example.com/page?x=1", ReqUrl.GetCurrentRequestUrl("http://www.example.com/page?x=1"));
             Assert.Equal("1,2,3", new[] { 1, 2, 3 }.ToConcatenatedString(i => i.ToString(), ","));
         }
 
@@ -178,6 +186,8 @@ namespace WebPMS.Tests
             string other = AES.Encrypt("1234", "0123456789abcdef");
             Assert.NotEqual(secret, other);
             Assert.Equal("1234", AES.Decrypt(other, "0123456789abcdef"));
+            Assert.Equal("", AES.Decrypt("not base64!"));
+            Assert.Equal("", AES.Decrypt(Convert.ToBase64String(new byte[15]), "0123456789abcdef"));
         }
 
         [Fact]
@@ -189,6 +199,7 @@ namespace WebPMS.Tests
             TimeSpan expected = TimeSpan.FromHours(5.5) - TimeZoneInfo.Local.GetUtcOffset(server);
             Assert.Equal(expected, user - server);
             Assert.Equal(server, CustomTime.GetServerDateTime("Asia/Kolkata", user));
+            Assert.Equal(server, CustomTime.GetServerDateTime("Asia/Kolkata", DateTime.SpecifyKind(user, DateTimeKind.Local)));
             Assert.Equal(server, CustomTime.GetUserDateTime("No/Such_Zone", server));
             Assert.Equal(server, CustomTime.GetServerDateTime("", server));
             Assert.True(Math.Abs((CustomTime.Get() - DateTime.Now).TotalSeconds) < 5);

@@ -42,6 +42,16 @@ namespace WebPMS.Tests
             Assert.Contains("'447700000001', 'u1', 'home.aspx', 'Login.Submit', '', 'LOGIN|120'", Receive(@".\private$\webpms_audit"));
             TextLogger.StoreAuditAlerts("too many attempts");
             Assert.Contains("VALUES ('WS1', 'too many attempts', '10.0.0.5', '101', '", Receive(@".\private$\webpms_alerts"));
+
+            string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "auditsettings.xml");
+            File.WriteAllText(settings, "<SETTINGS><DEBUGLOG><AUDITTRAIL QUEUE=\".\\private$\\webpms_audit\" LABEL=\"AUDITTRAIL\">"
+                + "VALUES ('!BROWSER!', '!CLIENTID!', '!NODE!', '!SESSION!')</AUDITTRAIL></DEBUGLOG></SETTINGS>");
+            using (Web.Set("APP_SETTINGS_XML", settings))
+            {
+                context = Web.Request("http://127.0.0.1:8080/default.aspx?pg=home&ws=WS1");
+                TextLogger.StoreAuditLogs("WS1", DBLogger.eLogType.audittrail, "Home.Load", "VIEW", "no agent");
+                Assert.Equal("VALUES ('', '0', 'NA', '" + context.Session.SessionID + "')", Receive(@".\private$\webpms_audit"));
+            }
         }
 
         [Fact]

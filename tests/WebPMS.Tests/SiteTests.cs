@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using WebPMS.Classes;
 using WebPMS.Config;
@@ -67,6 +69,13 @@ namespace WebPMS.Tests
             Assert.True(asset.IsValidReq && !asset.HasRewrite && asset.ErrorPage == null);
             using (Web.Set("REWRITER_HAS_LANG", "N", "REWRITER_HAS_FOLDER", "N"))
                 Assert.Equal("/default.aspx?pg=signin&ws=WS2&lang=en", Begin("http://127.0.0.1:8080/WS2/account/signin").UrlRewritePath);
+            Assert.Equal("/default.aspx?pg=home&ws=WS1&lang=1", Begin("http://127.0.0.1:8080/WS1/en/default/").UrlRewritePath);
+            using (Web.Set("REWRITE_REPLACE", ""))
+                Assert.Equal("/default.aspx?pg=home&ws=WS1&lang=1", Begin("http://127.0.0.1:8080/WS1").UrlRewritePath);
+            Web.Post("http://127.0.0.1:8080/WS1/en/home?name=ok", "name=alert(1)");
+            var posted = new AppBeginReq();
+            posted.Begin(Web.Application());
+            Assert.False(posted.IsValidReq);
         }
 
         [Fact]
@@ -144,6 +153,22 @@ namespace WebPMS.Tests
             Assert.True(UserAccess.CheckAccess("NA", "AGENT", ""));
             DataSet details = UserAccess.FillDetails("");
             Assert.Equal(new[] { 2, 3, 3 }, details.Tables.Cast<DataTable>().Select(t => t.Rows.Count));
+
+            const string access = "<USERACCESS><COLUMNLIST>KEY,AGENT</COLUMNLIST><SUPPORT><GROUP NAME=\"R\"><ITEM KEY=\"VIEW\" AGENT=\"{0}\" /></GROUP></SUPPORT>"
+                + "<SALES><GROUP NAME=\"R\"><ITEM KEY=\"VIEW\" AGENT=\"{0}\" /></GROUP></SALES></USERACCESS>";
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "levels.xml");
+            File.WriteAllText(file, string.Format(access, 1));
+            using (Web.Set("USER_ACCESSTYPE", file))
+            {
+                Assert.True(UserAccess.CheckAccess("VIEW", "AGENT", "SUPPORT") && UserAccess.CheckAccess("VIEW", "AGENT", "SALES"));
+                File.WriteAllText(file, string.Format(access, 0));
+                Func<string, bool> reloaded = level =>
+                {
+                    for (int i = 0; i < 50 && UserAccess.CheckAccess("VIEW", "AGENT", level); i++) Thread.Sleep(100);
+                    return !UserAccess.CheckAccess("VIEW", "AGENT", level);
+                };
+                Assert.True(reloaded("SUPPORT") && reloaded("SALES"));
+            }
         }
 
         [Fact]

@@ -31,7 +31,18 @@ namespace WebPMS.Tests
         /// <summary>Sets HttpContext.Current to a request for url with the given headers and a new session.</summary>
         public static HttpContext Request(string url, params string[] headers)
         {
-            var worker = new Worker(new Uri(url), headers);
+            return Start(new Worker(new Uri(url), headers));
+        }
+
+        /// <summary>Sets HttpContext.Current to a POST of the url-encoded form to url.</summary>
+        public static HttpContext Post(string url, string form)
+        {
+            byte[] body = System.Text.Encoding.UTF8.GetBytes(form);
+            return Start(new Worker(new Uri(url), new[] { "Content-Type", "application/x-www-form-urlencoded", "Content-Length", body.Length.ToString() }) { Body = body });
+        }
+
+        private static HttpContext Start(Worker worker)
+        {
             var context = new HttpContext(worker);
             var session = new HttpSessionStateContainer(Guid.NewGuid().ToString("N").Substring(0, 24), new SessionStateItemCollection(),
                 new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
@@ -122,9 +133,14 @@ namespace WebPMS.Tests
             public override string GetUriPath() { return uri.AbsolutePath; }
             public override string GetQueryString() { return uri.Query.TrimStart('?'); }
             public override string GetRawUrl() { return uri.PathAndQuery; }
-            public override string GetHttpVerbName() { return "GET"; }
+            public byte[] Body;
+            public override string GetHttpVerbName() { return Body == null ? "GET" : "POST"; }
+            public override byte[] GetPreloadedEntityBody() { return Body; }
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+            // An https request comes from a remote client.
+            public override bool IsSecure() { return uri.Scheme == "https"; }
             public override string GetHttpVersion() { return "HTTP/1.1"; }
-            public override string GetRemoteAddress() { return "127.0.0.1"; }
+            public override string GetRemoteAddress() { return IsSecure() ? "192.0.2.10" : "127.0.0.1"; }
             public override int GetRemotePort() { return 50000; }
             public override string GetLocalAddress() { return "127.0.0.1"; }
             public override int GetLocalPort() { return uri.Port; }
