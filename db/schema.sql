@@ -1,4 +1,4 @@
--- MariaDB schema for the stored procedures that 001_WebPMSDataFactory calls.
+-- MariaDB schema for the stored procedures that WebPMS.DataFactory calls.
 -- DSN_OBDEREL and DSN_CHAT_TRANS both point at this database.
 -- Inside a procedure a parameter hides a column of the same name, so columns are qualified.
 CREATE DATABASE IF NOT EXISTS obderel CHARACTER SET utf8mb4;
