@@ -64,21 +64,21 @@ namespace WebPMS.Config
         public static string Decrypt(string toDecrypt)
         {
             //get the byte code of the string 
-            byte[] AES_KEY_STR = null;
-            byte[] toEncryptArray = null;
+            byte[] keyArray = null;
+            byte[] toDecryptArray = null;
             RijndaelManaged rDel = new RijndaelManaged();
             ICryptoTransform cTransform = null;
             byte[] resultArray = null;
             try
             {
-                AES_KEY_STR = UTF8Encoding.UTF8.GetBytes("YOUR_16_BYTE_KEY");
-                toEncryptArray = Convert.FromBase64String(toDecrypt);
-                rDel.Key = AES_KEY_STR;
+                keyArray = UTF8Encoding.UTF8.GetBytes("YOUR_16_BYTE_KEY");
+                toDecryptArray = Convert.FromBase64String(toDecrypt);
+                rDel.Key = keyArray;
                 rDel.Mode = CipherMode.ECB;
                 rDel.Padding = PaddingMode.PKCS7;
                 cTransform = rDel.CreateDecryptor();
 
-                resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
             }
             catch (Exception ex)
             { TextLog.Exception("", "AES", "Error - Decrypt: " + ex.Message + ", StackTrace: " + ex.StackTrace); }
@@ -94,22 +94,22 @@ namespace WebPMS.Config
         public static string Decrypt(string toDecrypt, string key)
         {
             //get the byte code of the string 
-            byte[] AES_KEY_STR = null;
-            byte[] toEncryptArray = null;
+            byte[] keyArray = null;
+            byte[] toDecryptArray = null;
             RijndaelManaged rDel = new RijndaelManaged();
             ICryptoTransform cTransform = null;
 
             byte[] resultArray = null;
             try
             {
-                AES_KEY_STR = UTF8Encoding.UTF8.GetBytes(key);
-                toEncryptArray = Convert.FromBase64String(toDecrypt);
-                rDel.Key = AES_KEY_STR;
+                keyArray = UTF8Encoding.UTF8.GetBytes(key);
+                toDecryptArray = Convert.FromBase64String(toDecrypt);
+                rDel.Key = keyArray;
                 rDel.Mode = CipherMode.ECB;
                 rDel.Padding = PaddingMode.PKCS7;
                 cTransform = rDel.CreateDecryptor();
 
-                resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
             }
             catch (Exception ex)
             { TextLog.Exception("", "AES", "Error - Decrypt: " + ex.Message + ", StackTrace: " + ex.StackTrace); }

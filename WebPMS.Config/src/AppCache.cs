@@ -404,15 +404,15 @@ namespace WebPMS.Config
                 XmlNodeList xmlFolder = xnParentFolder.SelectNodes("PAGE_GROUP");
                 foreach (XmlNode xn in xmlFolder)
                 {
-                    string sPageid = XmlHelper.GetAttrValue(xn, "PATH");
+                    string sFolderName = XmlHelper.GetAttrValue(xn, "PATH");
                     // The PATH attribute takes precedence over NAME as the folder name, and
                     // backslashes become forward slashes, so "a\b" is stored as "a/b".
-                    if (string.IsNullOrEmpty(sPageid)) sPageid = XmlHelper.GetAttrValue(xn, "NAME");
-                    sPageid = sPageid.Replace("\\", "/");
+                    if (string.IsNullOrEmpty(sFolderName)) sFolderName = XmlHelper.GetAttrValue(xn, "NAME");
+                    sFolderName = sFolderName.Replace("\\", "/");
                     XmlNodeList Xnl = xn.SelectNodes("PAGE");
                     foreach (XmlNode xn1 in Xnl)
                     {
-                        clsPgInfo.Add(GetPageInfo(workSpaceId, sPageid, xn1, xnRoot));
+                        clsPgInfo.Add(GetPageInfo(workSpaceId, sFolderName, xn1, xnRoot));
                     }
 
                     // Recursion goes through PAGE_GROUP children at any depth. Every page is still

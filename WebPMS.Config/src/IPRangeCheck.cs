@@ -89,15 +89,15 @@ namespace WebPMS.Config
                     IncludeIPChache != null)
                     || IncludeIPChache.HasChanged)
                 {
-                    string sSettingImagePath = Tools.GetConfig("IPRANGE_CHECK_PATH");
-                    if (!string.IsNullOrEmpty(sSettingImagePath) && System.IO.File.Exists(sSettingImagePath))
+                    string sIPRangePath = Tools.GetConfig("IPRANGE_CHECK_PATH");
+                    if (!string.IsNullOrEmpty(sIPRangePath) && System.IO.File.Exists(sIPRangePath))
                     {
                         IncludeIPChache = null;
-                        IncludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+                        IncludeIPChache = new CacheDependency(sIPRangePath, DateTime.Now);
 
-                        StreamReader oStreamRader = new StreamReader(sSettingImagePath);
+                        StreamReader oStreamReader = new StreamReader(sIPRangePath);
                         string sLine = string.Empty;
-                        while ((sLine = oStreamRader.ReadLine()) != null)
+                        while ((sLine = oStreamReader.ReadLine()) != null)
                         {
                             String[] sVal = sLine.Split(new char[] { ',' });
                             if (sVal.Length > 1)
@@ -105,13 +105,13 @@ namespace WebPMS.Config
                                 if (!dictIPRange.ContainsKey(sVal[0])) dictIPRange.Add(sVal[0], sVal[1]);
                             }
                         }
-                        oStreamRader.Close();
-                        oStreamRader = null;
+                        oStreamReader.Close();
+                        oStreamReader = null;
                     }
                     else
                     {
                         IncludeIPChache = null;
-                        IncludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+                        IncludeIPChache = new CacheDependency(sIPRangePath, DateTime.Now);
                     }
 
                     HttpContext.Current.Application["IPRANGE_CHECK_PATH"] = dictIPRange;
@@ -142,25 +142,25 @@ namespace WebPMS.Config
                     ExcludeIPChache != null)
                     || ExcludeIPChache.HasChanged)
                 {
-                    string sSettingImagePath = Tools.GetConfig("IPRANGE_EXCLUDE_PATH");
-                    if (!string.IsNullOrEmpty(sSettingImagePath) && System.IO.File.Exists(sSettingImagePath))
+                    string sExcludeIPPath = Tools.GetConfig("IPRANGE_EXCLUDE_PATH");
+                    if (!string.IsNullOrEmpty(sExcludeIPPath) && System.IO.File.Exists(sExcludeIPPath))
                     {
                         ExcludeIPChache = null;
-                        ExcludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+                        ExcludeIPChache = new CacheDependency(sExcludeIPPath, DateTime.Now);
 
-                        StreamReader oStreamRader = new StreamReader(sSettingImagePath);
+                        StreamReader oStreamReader = new StreamReader(sExcludeIPPath);
                         string sLine = string.Empty;
-                        while ((sLine = oStreamRader.ReadLine()) != null)
+                        while ((sLine = oStreamReader.ReadLine()) != null)
                         {
                             if (!listNames.Contains(sLine)) listNames.Add(sLine);                           
                         }
-                        oStreamRader.Close();
-                        oStreamRader = null;
+                        oStreamReader.Close();
+                        oStreamReader = null;
                     }
                     else
                     {
                         ExcludeIPChache = null;
-                        ExcludeIPChache = new CacheDependency(sSettingImagePath, DateTime.Now);
+                        ExcludeIPChache = new CacheDependency(sExcludeIPPath, DateTime.Now);
                     }
 
                     HttpContext.Current.Application["IPRANGE_EXCLUDE_PATH"] = listNames;

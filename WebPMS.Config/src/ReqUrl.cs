@@ -31,7 +31,7 @@ namespace WebPMS.Config
 
         public static string GetWorkspace()
         {
-            string sWoskspaceId = string.Empty;
+            string sWorkspaceId = string.Empty;
             try
             {
                 if (HttpContext.Current.Session["WORKSPACE_CURR"] != null)
@@ -39,7 +39,7 @@ namespace WebPMS.Config
             }
             catch { }
 
-            return sWoskspaceId;
+            return sWorkspaceId;
         }
 
         public static string QueryString(string key)

@@ -277,37 +277,37 @@ namespace WebPMS.Config {
             if(!BaseUrl.ToString().StartsWith("http"))
                 BaseUrl = "http://" + HttpContext.Current.Request.Url.Host + "/" + BaseUrl.TrimStart('/');
 
-            UriBuilder combind = new UriBuilder(BaseUrl);
+            UriBuilder combined = new UriBuilder(BaseUrl);
 
             if (HttpContext.Current.Request.Url.Host.ToLower().StartsWith("www."))
-                combind.Host = "www." + combind.Host.ToLower().Replace("www.", "");
+                combined.Host = "www." + combined.Host.ToLower().Replace("www.", "");
 
             if (!String.IsNullOrEmpty(sQry))
-                combind.Query = sQry.TrimStart('?').TrimStart('&').TrimEnd('&');
+                combined.Query = sQry.TrimStart('?').TrimStart('&').TrimEnd('&');
             
             // The lang and ws parameters are dropped because the rewritten path already carries
             // the workspace and language segments. qid is carried over from the current request.
-            combind = combind.RemoveQueryParam("lang");
-            combind = combind.RemoveQueryParam("ws");
+            combined = combined.RemoveQueryParam("lang");
+            combined = combined.RemoveQueryParam("ws");
 
             if(ReqUrl.QueryString("qid") != "")
-                combind = combind.SetQueryParam("qid", ReqUrl.QueryString("qid"));
+                combined = combined.SetQueryParam("qid", ReqUrl.QueryString("qid"));
 
             // The link is upgraded to https only for non-local requests that arrived over TLS.
             // HTTPS_PORT overrides the port only when it is greater than 0, and DISABLE_PORT
             // afterwards strips any port, including that override.
-            if (!HttpContext.Current.Request.IsLocal && HttpContext.Current.Request.IsSecureConnection && combind.ToString().ToLower().StartsWith("http://"))
+            if (!HttpContext.Current.Request.IsLocal && HttpContext.Current.Request.IsSecureConnection && combined.ToString().ToLower().StartsWith("http://"))
             {
-                combind.Scheme = "https";
+                combined.Scheme = "https";
                 if (ShopConfig.Get("HTTPS_PORT").GetInt() > 0)
-                    combind.Port = ShopConfig.Get("HTTPS_PORT").GetInt();
+                    combined.Port = ShopConfig.Get("HTTPS_PORT").GetInt();
             }
 
             if (ShopConfig.Get("DISABLE_PORT").GetBoolean())
             {
-                combind.Port = -1;
+                combined.Port = -1;
             }
-            return combind.ToString();
+            return combined.ToString();
         }
 
         /// <summary>
@@ -337,31 +337,31 @@ namespace WebPMS.Config {
             }
 
             UriBuilder uri = new UriBuilder(url);
-            UriBuilder combind = new UriBuilder(BaseUrl);
+            UriBuilder combined = new UriBuilder(BaseUrl);
 
             if (HttpContext.Current.Request.Url.Host.ToLower().StartsWith("www."))
-                combind.Host = "www." + combind.Host.ToLower().Replace("www.", "");
+                combined.Host = "www." + combined.Host.ToLower().Replace("www.", "");
 
             // Only the ucd parameter of the input survives. Its path and every other query
             // parameter are discarded, and the result always points at the base URL itself.
-            combind = combind.SetQueryParam("ucd", uri.GetQueryParam("ucd"));
+            combined = combined.SetQueryParam("ucd", uri.GetQueryParam("ucd"));
 
             if(ReqUrl.QueryString("qid") != "")
-                combind = combind.SetQueryParam("qid", ReqUrl.QueryString("qid"));
+                combined = combined.SetQueryParam("qid", ReqUrl.QueryString("qid"));
 
-            if (!HttpContext.Current.Request.IsLocal && HttpContext.Current.Request.IsSecureConnection && combind.ToString().ToLower().StartsWith("http://"))
+            if (!HttpContext.Current.Request.IsLocal && HttpContext.Current.Request.IsSecureConnection && combined.ToString().ToLower().StartsWith("http://"))
             {
-                combind.Scheme = "https";
+                combined.Scheme = "https";
                 if (ShopConfig.Get("HTTPS_PORT").GetInt() > 0)
-                    combind.Port = ShopConfig.Get("HTTPS_PORT").GetInt();
+                    combined.Port = ShopConfig.Get("HTTPS_PORT").GetInt();
             }
 
             
             if (ShopConfig.Get("DISABLE_PORT").GetBoolean())
             {
-                combind.Port = -1;
+                combined.Port = -1;
             }
-            return combind.ToString();
+            return combined.ToString();
         }
 
         /// <summary>
@@ -1465,15 +1465,15 @@ namespace WebPMS.Config {
                 if(CacheInfo.GetConfigInnerText(workspaceId, "GENERAL/MOBILENOSTARTWITH").Trim() != "") {
                     string sMobileNoStartWith = CacheInfo.GetConfigInnerText(workspaceId, "GENERAL/MOBILENOSTARTWITH");
                     if(!string.IsNullOrEmpty(sMobileNoStartWith.Trim())) {
-                        bool bValidMNProfix = false;
-                        string[] arrMNProfix = sMobileNoStartWith.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach(string nmbr in arrMNProfix) {
+                        bool bValidMNPrefix = false;
+                        string[] arrMNPrefix = sMobileNoStartWith.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                        foreach(string nmbr in arrMNPrefix) {
                             if(mobileNo.StartsWith(nmbr)) {
-                                bValidMNProfix = true;
+                                bValidMNPrefix = true;
                                 break;
                             }
                         }
-                        if(!bValidMNProfix)
+                        if(!bValidMNPrefix)
                             return "";
                     }
                 }

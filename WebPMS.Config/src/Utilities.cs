@@ -26,16 +26,16 @@ namespace WebPMS.Config
         public static string ToConcatenatedString<T>(this IEnumerable<T> source, Func<T, string> stringSelector, string separator)
         {
             StringBuilder sb = new StringBuilder();
-            bool first = false;
+            bool notFirst = false;
 
             foreach (T item in source)
             {
-                if (first)
+                if (notFirst)
                     sb.Append(separator);
 
                 sb.Append(stringSelector(item));
 
-                first = true;
+                notFirst = true;
             }
             return sb.ToString();
         }

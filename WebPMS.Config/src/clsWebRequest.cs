@@ -406,8 +406,8 @@ namespace WebPMS.Config
             try
             {
                 watch.Start();
-                System.Net.WebRequest wrGETURL;
-                wrGETURL = System.Net.WebRequest.Create(strURL);
+                System.Net.WebRequest req;
+                req = System.Net.WebRequest.Create(strURL);
                 System.Net.ServicePointManager.Expect100Continue = false;
                 System.Net.ServicePointManager.DefaultConnectionLimit = ShopConfig.DefaultConnectionLimit;
 
@@ -415,25 +415,25 @@ namespace WebPMS.Config
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 }
-                wrGETURL.Method = "POST";
-                wrGETURL.Timeout = HttpTimeout;
-                wrGETURL.ContentType = "text/xml";
+                req.Method = "POST";
+                req.Timeout = HttpTimeout;
+                req.ContentType = "text/xml";
 
                 // Create Byte array of the data we want to send
                 byte[] bits = System.Text.Encoding.UTF8.GetBytes(strData);
 
                 // Set the content length in the request headers
-                wrGETURL.ContentLength = bits.Length;
+                req.ContentLength = bits.Length;
 
                 // write the data out to the request stream
 
-                System.IO.Stream requestStream = wrGETURL.GetRequestStream();
+                System.IO.Stream requestStream = req.GetRequestStream();
                 requestStream.Write(bits, 0, bits.Length);
                 // Closing the request stream ends the body. GetResponse is called only after that.
                 requestStream.Close();
 
                 // get the response back and do something with it
-                using (System.Net.HttpWebResponse  webResponse = (System.Net.HttpWebResponse )wrGETURL.GetResponse())
+                using (System.Net.HttpWebResponse  webResponse = (System.Net.HttpWebResponse )req.GetResponse())
                 {
                     using (System.IO.Stream responseStream = webResponse.GetResponseStream())
                     {
@@ -445,7 +445,7 @@ namespace WebPMS.Config
                 }
                 watch.Stop();
                 // clean up
-                wrGETURL = null;
+                req = null;
                 SNMPMonitor.Send(SNMPCodes.HTTP_GET_TIME, eTrapLevel.INFO, TrapId.GetHashCode(),
                     TrapList.GetMessageHttp(sender, strURL, watch.ElapsedMilliseconds.ToString(), "SUCCESS"));
                 return responseData;

@@ -43,7 +43,7 @@ namespace WebPMS.DataFactory
             if (loggedUser == null)
                 return success;
 
-            string procChk_Upt = "SPCHAT_MANAGE_SESSION_CHK_V2", dnsChk_Upt = "DSN_OBDEREL";                    
+            string procChk_Upt = "SPCHAT_MANAGE_SESSION_CHK_V2", dsnChk_Upt = "DSN_OBDEREL";                    
 
             try
             {
@@ -52,10 +52,10 @@ namespace WebPMS.DataFactory
                 if (!type.ToUpper().Equals("CHECK"))
                 {
                     procChk_Upt = "SPCHAT_MANAGE_SESSION_V2";
-                    dnsChk_Upt = "DSN_CHAT_TRANS";
+                    dsnChk_Upt = "DSN_CHAT_TRANS";
                 }
 
-                using (DBFactory db = new DBFactory(dnsChk_Upt))
+                using (DBFactory db = new DBFactory(dsnChk_Upt))
                 {
                     db.AddInParam("reqtype", SqlType.NVARCHAR, type);
                     db.AddInParam("sessionid", SqlType.NVARCHAR, loggedUser.SessionId);
@@ -83,7 +83,7 @@ namespace WebPMS.DataFactory
                 // raise 500046 naming the sender and procedure.
                 if (exp.Message.ToUpper().IndexOf("DB_CONNECTIVITY_FAILURE") > -1) 
                 {
-                    SNMPMonitor.Send(SNMPCodes.SQL_CON, eTrapLevel.Critical, 500002, "Failed to Connect Database " + dnsChk_Upt);                    
+                    SNMPMonitor.Send(SNMPCodes.SQL_CON, eTrapLevel.Critical, 500002, "Failed to Connect Database " + dsnChk_Upt);                    
                 }
                 else
                 {
