@@ -10,6 +10,7 @@ using System.Data.SqlClient;
 using System.Xml.Serialization;  
 
 using System.Net.Mail;
+using WebPMS.Classes;
 
 
 
@@ -100,7 +101,7 @@ namespace WebPMS.Config
         {
             try
             {
-                if (Classes.ExtensionMethods.GetBoolean(Classes.ShopConfig.Get("SET_UA_INFO")))
+                if (Classes.ShopConfig.Get("SET_UA_INFO").GetBoolean())
                 {
                     UserAgentName = new Libraries.UserAgentLibrary.UserAgentHandler().GetUserAgent(HttpContext.Current.Request.UserAgent);
                     Libraries.UALibrary.clsUserAgentAttributes uaAttributes = new Libraries.UALibrary.clsUserAgentAttributes("OBDEREL" + Classes.ShopConfig.AppID);
@@ -158,7 +159,7 @@ namespace WebPMS.Config
         {
             try
             {
-                if (Classes.ExtensionMethods.GetBoolean(Classes.ShopConfig.Get("APPLY_URLREWRITE")))
+                if (Classes.ShopConfig.Get("APPLY_URLREWRITE").GetBoolean())
                 {
                     PageName = ReqUrl.QueryString("pg").ToLower();
                     if (ReqUrl.QueryString("fn") != "")
