@@ -183,7 +183,7 @@ namespace WebPMS.Config
 
                 string channel = string.Empty;
                 if (HttpContext.Current.Request.Headers["X-OS"] != null && HttpContext.Current.Request.Headers["X-OS"].ToString() != "")
-                    channel = HttpContext.Current.Request.Headers["X-OS"].ToString().Trim().Trim();
+                    channel = HttpContext.Current.Request.Headers["X-OS"].ToString().Trim();
                 else
                 {
                     if (Tools.IsMobileDevice())

@@ -9,7 +9,7 @@ public class ExtendedWebClient : WebClient
     public ExtendedWebClient(Uri address)
     {
         this.timeout = 1800000;
-        var request = GetWebRequest(address);
+        GetWebRequest(address);
     }
 
     protected override WebRequest GetWebRequest(Uri address)

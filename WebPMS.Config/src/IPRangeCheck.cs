@@ -58,7 +58,7 @@ namespace WebPMS.Config
                     {
                         foreach(string sVal in listExcludeIP)
                         {
-                            if (sVal.ToString().ToLower().Trim() == sIPCheck.ToLower().Trim())
+                            if (sVal.ToLower().Trim() == sIPCheck.ToLower().Trim())
                             {
                                 bIsAllowed = true;
                                 break;

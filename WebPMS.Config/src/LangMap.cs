@@ -113,7 +113,7 @@ namespace WebPMS.Config
                 {
                     return false;
                 }
-                int result = Int32.Parse(sVal);
+                Int32.Parse(sVal);
                 return true;
             }
             catch

@@ -919,29 +919,29 @@ namespace WebPMS.Config {
         public static string GetContentSize(long lbytesIn)
         {
             if (lbytesIn > 1024 * 1024)
-                return string.Format("{0:0.00}", ((float)(lbytesIn / 1024f) / 1024f)) + " MB";
+                return string.Format("{0:0.00}", ((lbytesIn / 1024f) / 1024f)) + " MB";
             else if (lbytesIn > 1024)
-                return string.Format("{0:0.00}", (float)(lbytesIn / 1024f)) + " KB";
+                return string.Format("{0:0.00}", (lbytesIn / 1024f)) + " KB";
             else
                 return string.Format("{0:00}", lbytesIn) + " B";
         }
 
         public static decimal GetFileSizeInMB(int lbytesIn)
         {
-            return Convert.ToDecimal(((float)(lbytesIn / 1024f) / 1024f));
+            return Convert.ToDecimal(((lbytesIn / 1024f) / 1024f));
         }
 
         public static string GetContentSizeInMB(long lbytesIn)
         {
             // "00.00" pads to two integer digits, so 1,572,864 bytes prints "01.50 MB".
-            return string.Format("{0:00.00}", ((float)(lbytesIn / 1024f) / 1024f)) + " MB";
+            return string.Format("{0:00.00}", ((lbytesIn / 1024f) / 1024f)) + " MB";
         }
 
         public static string GetContentSizeInMB(string strbytesIn)
         {
             // Convert.ToInt64 throws on non-numeric input, and null becomes 0.
             long lbytesIn = Convert.ToInt64(strbytesIn);
-            return string.Format("{0:00.00}", ((float)(lbytesIn / 1024f) / 1024f)) + " MB";
+            return string.Format("{0:00.00}", ((lbytesIn / 1024f) / 1024f)) + " MB";
         }
 
         public static string GetSHA512Hash(string strInput)
