@@ -1405,8 +1405,8 @@ namespace WebPMS.Config {
                 XmlSerializer smSerialize = new XmlSerializer(objName.GetType());
                 smSerialize.Serialize(writer, objName);
 
-                // The stream is read back without flushing the writer first, so any part of the
-                // output still buffered in the StreamWriter is missing from the result.
+                // XmlSerializer flushes the writer when it is done, so the stream holds the whole
+                // document when it is read back.
                 int length = (int)smstream.Length;
                 byte[] bytes = new byte[length];
                 smstream.Seek(0, SeekOrigin.Begin);
