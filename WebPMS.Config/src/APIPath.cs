@@ -46,17 +46,17 @@ namespace WebPMS.Config
                     LoadDocument();
                     if (xDocAPI == null) return string.Empty;
 
-                    XmlNode XmlNode = xDocAPI.DocumentElement.SelectSingleNode("URL_CONFIG/" + urlType.ToUpper());
-                    if (XmlNode == null) return string.Empty;
+                    XmlNode node = xDocAPI.DocumentElement.SelectSingleNode("URL_CONFIG/" + urlType.ToUpper());
+                    if (node == null) return string.Empty;
 
-                    string urlBasePath = XmlHelper.GetAttrValue(XmlNode, "TYPE");
+                    string urlBasePath = XmlHelper.GetAttrValue(node, "TYPE");
                     if (!string.IsNullOrEmpty(urlBasePath))
                     {
                         XmlNode urlBase = xDocAPI.DocumentElement.SelectSingleNode("URL_PATH/" + urlBasePath.ToUpper());
                         if (urlBase != null) URL = urlBase.InnerText.Trim();
                     }
 
-                    URL += XmlNode.InnerText.Trim();
+                    URL += node.InnerText.Trim();
                 }
                 catch { }
                 return URL;
@@ -74,14 +74,14 @@ namespace WebPMS.Config
                 sNode = sNode.Trim().ToUpper();
                 string sHost = HttpContext.Current.Request.Url.Host.ToLower().Replace("www.", "");
 
-                XmlNode XmlNode = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='" + sHost + "']/" + sNode);
-                if (XmlNode == null)
+                XmlNode node = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='" + sHost + "']/" + sNode);
+                if (node == null)
                 {
-                    XmlNode = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='default']/" + sNode);
+                    node = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='default']/" + sNode);
                 }
-                if (XmlNode != null)
+                if (node != null)
                 {
-                    retVal = XmlNode.InnerText.Trim();
+                    retVal = node.InnerText.Trim();
                 }
                 return retVal;
             }
@@ -124,12 +124,12 @@ namespace WebPMS.Config
                 sNode = sNode.Trim().ToUpper();
                 string sHost = HttpContext.Current.Request.Url.Host.ToLower().Replace("www.", "");
 
-                XmlNode XmlNode = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='" + sHost + "']/" + sNode);
-                if (XmlNode == null)
+                XmlNode node = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='" + sHost + "']/" + sNode);
+                if (node == null)
                 {
-                    XmlNode = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='default']/" + sNode);
+                    node = xDocAPI.DocumentElement.SelectSingleNode("DOMAIN_SETTINGS/DOMAIN[@ID='default']/" + sNode);
                 }
-                if (XmlNode != null) return XmlHelper.GetAttrValue(XmlNode, Attr).Trim();
+                if (node != null) return XmlHelper.GetAttrValue(node, Attr).Trim();
             }
             catch { }
             return "";

@@ -372,22 +372,22 @@ namespace WebPMS.Config {
         public static string GetSessionHijackToken() {
             string hftoken = string.Empty;
             try {
-                var m_objStr = new StringBuilder();
-                m_objStr.Append(HttpContext.Current.Session.SessionID);
+                var objStr = new StringBuilder();
+                objStr.Append(HttpContext.Current.Session.SessionID);
 
                 LoggedUser objLoggedUser = CacheInfo.GetLoggedUser();
                 if(objLoggedUser != null)
-                    m_objStr.Append(objLoggedUser.LoginId);
+                    objStr.Append(objLoggedUser.LoginId);
                 else
-                    m_objStr.Append("UNKNOWN");
+                    objStr.Append("UNKNOWN");
                 objLoggedUser = null;
 
-                m_objStr.Append(HttpContext.Current.Request.Browser.Browser);
-                m_objStr.Append(HttpContext.Current.Request.Browser.Platform);
-                m_objStr.Append(HttpContext.Current.Request.Browser.MajorVersion);
-                m_objStr.Append(HttpContext.Current.Request.Browser.MinorVersion);
+                objStr.Append(HttpContext.Current.Request.Browser.Browser);
+                objStr.Append(HttpContext.Current.Request.Browser.Platform);
+                objStr.Append(HttpContext.Current.Request.Browser.MajorVersion);
+                objStr.Append(HttpContext.Current.Request.Browser.MinorVersion);
 
-                hftoken = Tools.GetSHA512Hash(m_objStr.ToString());
+                hftoken = Tools.GetSHA512Hash(objStr.ToString());
             }
             catch {}
             return hftoken;

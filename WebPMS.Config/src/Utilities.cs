@@ -207,13 +207,13 @@ namespace WebPMS.Config
             try
             {
                 DataTable access = null;
-                DataRow access_rows = null;
+                DataRow access_row = null;
                 if (System.Web.HttpContext.Current.Application[appStorageKey] != null)
                     access = (DataTable)System.Web.HttpContext.Current.Application[appStorageKey];
                 if (access != null && access.Rows.Count > 0)
-                    access_rows = access.Select("KEY='" + sAccessKey.ToUpper().Replace("'", "''") + "'").First();
-                if (access_rows != null)
-                    blnAccess = Tools.GetBoolean(access_rows[userRole.ToUpper().Trim()].ToString());
+                    access_row = access.Select("KEY='" + sAccessKey.ToUpper().Replace("'", "''") + "'").First();
+                if (access_row != null)
+                    blnAccess = Tools.GetBoolean(access_row[userRole.ToUpper().Trim()].ToString());
 
             }
             catch (Exception ex)
@@ -373,17 +373,17 @@ namespace WebPMS.Config
             {
                 DataTable templates = null;
 
-                DataRow template_rows = null;
+                DataRow template_row = null;
                 if (System.Web.HttpContext.Current.Application[appStorageKey] != null)
                     templates = (DataTable)System.Web.HttpContext.Current.Application[appStorageKey];
                 if (templates != null && templates.Rows.Count > 0)
-                    template_rows = templates.Select("eventtype='" + eventType.ToUpper().Replace("'", "''") + "'").FirstOrDefault();
+                    template_row = templates.Select("eventtype='" + eventType.ToUpper().Replace("'", "''") + "'").FirstOrDefault();
 
-                if (template_rows == null && templates != null)
-                    template_rows = templates.Select("eventtype='DEFAULT'").First();
+                if (template_row == null && templates != null)
+                    template_row = templates.Select("eventtype='DEFAULT'").First();
 
-                if (template_rows != null)
-                    template = template_rows["template"].ToString();
+                if (template_row != null)
+                    template = template_row["template"].ToString();
 
             }
             catch (Exception ex)
